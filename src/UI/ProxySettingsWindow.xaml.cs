@@ -451,6 +451,8 @@ namespace ProxyFramework.UI
             ProxyHelper.SaveProxySettings(GetProxySettings());
         }
 
+        private void ClearButton_Click(object sender, RoutedEventArgs e) => ClearProxySettings();
+
         private void ClearProxySettings()
         {
             ProxyHelper.ClearProxySettings();
