@@ -251,8 +251,8 @@ namespace ProxyFramework.Detection
 
                 Logger.Information("Found IE proxy server string: {ProxyServer}", proxyServer);
 
-                // Parse "host:port" format
-                var match = Regex.Match(proxyServer, @"^([^:;]+):?(\d+)?$");
+                // Parse "host:port" format, from the http entry of a per-protocol list
+                var match = Regex.Match(ProxyHelper.GetHttpProxyEntry(proxyServer), @"^([^:;]+):?(\d+)?$");
                 if (!match.Success) return new ProxySettings();
 
                 var host = match.Groups[1].Value;
@@ -315,8 +315,9 @@ namespace ProxyFramework.Detection
                                 {
                                     Logger.Information("Found modern Windows proxy: {ProxyServer}", proxyData);
                                     
-                                    // Parse proxy server string (format: "server:port" or just "server")
-                                    var match = Regex.Match(proxyData, @"^([^:;]+):?(\d+)?$");
+                                    // Parse proxy server string (format: "server:port" or just "server",
+                                    // from the http entry of a per-protocol list)
+                                    var match = Regex.Match(ProxyHelper.GetHttpProxyEntry(proxyData), @"^([^:;]+):?(\d+)?$");
                                     if (match.Success)
                                     {
                                         var host = match.Groups[1].Value;

@@ -147,6 +147,23 @@ namespace ProxyFramework.Helpers
         #region System Proxy Detection
 
         /// <summary>
+        /// Reduces a ProxyServer value to one "host:port" entry. A per-protocol list such as
+        /// "http=a:1;https=b:2" gives its http entry, or else its https entry, and a scheme prefix
+        /// such as "http://" is dropped. A list with neither entry gives an empty string.
+        /// </summary>
+        internal static string GetHttpProxyEntry(string proxyServer)
+        {
+            var entries = proxyServer.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(e => e.Trim()).ToList();
+            var entry = entries.FirstOrDefault(e => !e.Contains("="))
+                ?? entries.FirstOrDefault(e => e.StartsWith("http=", StringComparison.OrdinalIgnoreCase))
+                ?? entries.FirstOrDefault(e => e.StartsWith("https=", StringComparison.OrdinalIgnoreCase));
+            if (entry == null) return string.Empty;
+            entry = entry.Substring(entry.IndexOf('=') + 1);
+            int schemeEnd = entry.IndexOf("://", StringComparison.Ordinal);
+            return (schemeEnd >= 0 ? entry.Substring(schemeEnd + 3) : entry).TrimEnd('/');
+        }
+
+        /// <summary>
         /// Retrieves the Windows system (manual) proxy address and port from the registry.
         /// </summary>
         public static bool GetWindowsSystemProxy(out string proxyAddress, out int port)
@@ -170,9 +187,9 @@ namespace ProxyFramework.Helpers
                             var proxyServer = key.GetValue("ProxyServer");
                             if (proxyServer != null && !string.IsNullOrEmpty(proxyServer.ToString()))
                             {
-                                // The value is split on ':' and only the first two parts are used.
-                                // "proxy.local:3128" gives address "proxy.local" and port 3128.
-                                string[] proxyParts = proxyServer.ToString().Split(':');
+                                // The http entry is split on ':' and only the first two parts are
+                                // used. "proxy.local:3128" gives address "proxy.local" and port 3128.
+                                string[] proxyParts = GetHttpProxyEntry(proxyServer.ToString()).Split(':');
                                 if (proxyParts.Length >= 2 && int.TryParse(proxyParts[1], out port))
                                 {
                                     proxyAddress = proxyParts[0];

@@ -238,12 +238,11 @@ namespace ProxyFramework.UI
                             var server = key.GetValue("ProxyServer") as string;
                             if (!string.IsNullOrEmpty(server))
                             {
-                                // Only the first colon splits the value, so "host:3128" gives port
-                                // 3128 and a missing or non-numeric port falls back to 8080. A
-                                // per-protocol list such as "http=a:1;https=b:2" is not parsed
-                                // further; its text up to the first colon becomes the host.
-                                var parts = server.Split(':');
-                                if (parts.Length >= 1)
+                                // Only the first colon splits the http entry, so "host:3128" gives
+                                // port 3128 and a missing or non-numeric port falls back to 8080. A
+                                // per-protocol list without an http or https entry gives no host.
+                                var parts = ProxyHelper.GetHttpProxyEntry(server).Split(':');
+                                if (parts[0].Length > 0)
                                 {
                                     string host = parts[0].Trim();
                                     int port = (parts.Length > 1 && int.TryParse(parts[1], out int p)) ? p : 8080;
@@ -278,11 +277,10 @@ namespace ProxyFramework.UI
                             proxyString = proxyString.TrimEnd('\0');
                             if (!string.IsNullOrEmpty(proxyString))
                             {
-                                // Only the first colon splits the string, so "host:8080" gives
-                                // port 8080; a scheme prefix or a per-protocol list would land in
-                                // the host part, and a non-numeric second part falls back to 8080.
-                                var parts = proxyString.Split(':');
-                                if (parts.Length >= 1)
+                                // Only the first colon splits the http entry, so "host:8080" gives
+                                // port 8080, and a non-numeric second part falls back to 8080.
+                                var parts = ProxyHelper.GetHttpProxyEntry(proxyString).Split(':');
+                                if (parts[0].Length > 0)
                                 {
                                     string host = parts[0];
                                     int port = (parts.Length > 1 && int.TryParse(parts[1], out int p)) ? p : 8080;
