@@ -468,8 +468,8 @@ namespace ProxyFramework.UI
         public void LoadProxyForCredentialEntry(string proxyAddress, int port, string username = null, string password = null)
         {
             // Checking this fires ProxyOption_Changed, which runs detection first; the label text
-            // set below then overwrites what detection wrote. The detected host and port fields
-            // are not changed here.
+            // and the detected host and port set below then overwrite what detection wrote, so
+            // OK saves the proxy that asked for credentials.
             AutoDetectRadio.IsChecked = true;
             
             if (InstallationMessageTextBlock != null && _showInstallationMessage)
@@ -479,6 +479,8 @@ namespace ProxyFramework.UI
 
             if (AutoDetectedProxyLabel != null && !string.IsNullOrEmpty(proxyAddress))
             {
+                _detectedProxyHost = proxyAddress;
+                _detectedProxyPort = port;
                 AutoDetectedProxyLabel.Text = string.Format(
                     (string)Resources["ProxySettingsWindow.AutoDetect.CurrentlyUsing"],
                     proxyAddress, port);
