@@ -981,7 +981,7 @@ namespace ProxyFramework.Helpers
         /// </summary>
         private static Tuple<NoConnectionDialogResult, bool, bool> ShowNoConnectionDialog(string logFilePath = null)
         {
-            return ShowNoConnectionDialog((Window)null, logFilePath, null);
+            return ShowNoConnectionDialog(null, logFilePath, null);
         }
 
         /// <summary>

@@ -295,15 +295,12 @@ namespace ProxyFramework.Storage
                             var rawProxyType = proxyTypeToken.ToString();
                             if (!string.IsNullOrEmpty(rawProxyType))
                             {
-                                ProxyType proxyType;
-                                int intVal;
                                 // First, try to parse as int
-                                if (int.TryParse(rawProxyType, out intVal) && Enum.IsDefined(typeof(ProxyType), intVal))
+                                if (int.TryParse(rawProxyType, out int intVal) && Enum.IsDefined(typeof(ProxyType), intVal))
                                 {
-                                    proxyType = (ProxyType)intVal;
-                                    settings.ProxyType = proxyType;
+                                    settings.ProxyType = (ProxyType)intVal;
                                 }
-                                else if (Enum.TryParse<ProxyType>(rawProxyType, out proxyType))
+                                else if (Enum.TryParse<ProxyType>(rawProxyType, out ProxyType proxyType))
                                 {
                                     // Fallback for string enum names
                                     settings.ProxyType = proxyType;
@@ -513,9 +510,6 @@ namespace ProxyFramework.Storage
         {
             try
             {
-                // Store credentials with proxy server address as the target name
-                var targetName = proxyAddress;
-                
                 // Store username and password together separated by newline
                 var credentialData = username + "\n" + password;
                 var credentialBytes = Encoding.Unicode.GetBytes(credentialData);
@@ -523,7 +517,7 @@ namespace ProxyFramework.Storage
                 var credential = new CREDENTIAL
                 {
                     Type = CRED_TYPE_GENERIC,
-                    TargetName = targetName,
+                    TargetName = proxyAddress, // The proxy server address is the target name
                     CredentialBlobSize = (uint)credentialBytes.Length,
                     CredentialBlob = Marshal.AllocHGlobal(credentialBytes.Length),
                     Persist = CRED_PERSIST_ENTERPRISE, // Enterprise persistence (not roamed, but available to all sessions)
